@@ -200,6 +200,11 @@ namespace SQLServer2008R2inCCLI {
 			this.toolTip1.Hide(this.dataGridView1);
 		}
 
+		private void dataGridView1_DataError(object sender, System.Windows.Forms.DataGridViewDataErrorEventArgs e) {
+			System.Drawing.Rectangle rectangle1 = this.dataGridView1.GetCellDisplayRectangle(e.ColumnIndex, e.RowIndex, false);
+			this.toolTip1.Show(e.Exception.Message, this.dataGridView1, rectangle1.Left, rectangle1.Bottom);
+		}
+
 		protected override void Dispose(bool disposing) {
 			if (disposing) {
 				try {
