@@ -73,6 +73,7 @@ public class Form1Tests {
 		DataGridView grid = Grid(form);
 		((System.Data.DataTable) grid.DataSource).Rows.Add(null, "kept", key);
 		((System.Data.DataTable) grid.DataSource).Rows.Add(null, "deleted", key + 1);
+		((Button) form.Controls["buttonOK"]).PerformClick();
 		form.Close();
 		form = Open(true);
 		grid = Grid(form);

@@ -181,11 +181,16 @@ namespace SQLServer2008R2inCCLI {
 			if (comboBoxTables.SelectedItem == null) {
 				return;
 			}
+			if (this.adapter != null) {
+				this.adapter.Update(this.dtMain);
+			}
 			this.adapter = new System.Data.SqlClient.SqlDataAdapter(string.Concat(string.Concat("SELECT * FROM [", this.comboBoxTables.SelectedItem.ToString().Replace("]", "]]")), "]"), this.conn);
 			System.Data.SqlClient.SqlCommandBuilder sqlCommandBuilder1 = new System.Data.SqlClient.SqlCommandBuilder(this.adapter);
 			this.dtMain = new System.Data.DataTable();
 			this.adapter.Fill(this.dtMain);
-			this.dtMain.Columns["id"].ReadOnly = true;
+			if (this.dtMain.Columns.Contains("id")) {
+				this.dtMain.Columns["id"].ReadOnly = true;
+			}
 			this.dataGridView1.DataSource = this.dtMain;
 		}
 
