@@ -92,7 +92,7 @@ namespace SQLServer2008R2inCCLI {
 			System.Drawing.Size size5 = new System.Drawing.Size(56, 21);
 			this.buttonOK.Size = size5;
 			this.buttonOK.TabIndex = 3;
-			((System.Windows.Forms.ButtonBase) (this.buttonOK)).Text = "OK";
+			this.buttonOK.Text = "OK";
 			this.buttonOK.UseVisualStyleBackColor = true;
 			this.buttonOK.Click += new System.EventHandler(this.buttonOK_Click);
 			this.toolTip1.AutoPopDelay = 5000;
@@ -112,7 +112,7 @@ namespace SQLServer2008R2inCCLI {
 			this.Controls.Add(this.label1);
 			this.Controls.Add(this.dataGridView1);
 			this.Name = "Form1";
-			((System.Windows.Forms.Form) (this)).Text = "Form1";
+			this.Text = "Form1";
 			this.Load += new System.EventHandler(this.Form1_Load);
 			this.FormClosed += new System.Windows.Forms.FormClosedEventHandler(this.Form1_FormClosed);
 			( (System.ComponentModel.ISupportInitialize) ( this.dataGridView1 ) ).EndInit();
