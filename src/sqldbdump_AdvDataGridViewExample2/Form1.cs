@@ -42,10 +42,7 @@ namespace SQLServer2008R2inCCLI {
 
 		private void DisposeComponents() {
 			if (this.components != null) {
-				System.IDisposable disposable1 = this.components;
-				if (disposable1 != null) {
-					disposable1.Dispose();
-				}
+				this.components.Dispose();
 			}
 		}
 
@@ -138,10 +135,7 @@ namespace SQLServer2008R2inCCLI {
 						"    FILENAME = '{1}\\{0}.mdf'" +
 						");", this.DBName, System.Windows.Forms.Application.StartupPath.Replace("'", "''")), this.conn);
 				sqlCommand2.ExecuteNonQuery();
-				System.IDisposable disposable1 = sqlCommand2;
-				if (disposable1 != null) {
-					disposable1.Dispose();
-				}
+				sqlCommand2.Dispose();
 			}
 			catch (System.Exception) {
 			}
@@ -159,22 +153,16 @@ namespace SQLServer2008R2inCCLI {
 					"    [int column] [INT] NULL " +
 					")", "Table 1"), this.conn);
 			sqlCommand1.ExecuteNonQuery();
-			System.IDisposable disposable2 = sqlCommand1;
-			if (disposable2 != null) {
-				disposable2.Dispose();
-			}
+			sqlCommand1.Dispose();
 			dataTable1 = this.conn.GetSchema("Tables");
 			int num1 = 0;
 			while (num1 < dataTable1.Rows.Count) {
-				if (dataTable1.Rows[num1].ItemArray[dataTable1.Columns.IndexOf("TABLE_TYPE")].ToString() == "BASE TABLE") {
-					this.comboBoxTables.Items.Add(dataTable1.Rows[num1].ItemArray[dataTable1.Columns.IndexOf("TABLE_NAME")].ToString());
+				if (dataTable1.Rows[num1]["TABLE_TYPE"].ToString() == "BASE TABLE") {
+					this.comboBoxTables.Items.Add(dataTable1.Rows[num1]["TABLE_NAME"].ToString());
 				}
 				num1 = num1 + 1;
 			}
-			System.IDisposable disposable3 = dataTable1;
-			if (disposable3 != null) {
-				disposable3.Dispose();
-			}
+			dataTable1.Dispose();
 		}
 
 		private void buttonOK_Click(object sender, System.EventArgs e) {
@@ -184,7 +172,7 @@ namespace SQLServer2008R2inCCLI {
 			if (this.adapter != null) {
 				this.adapter.Update(this.dtMain);
 			}
-			this.adapter = new System.Data.SqlClient.SqlDataAdapter(string.Concat(string.Concat("SELECT * FROM [", this.comboBoxTables.SelectedItem.ToString().Replace("]", "]]")), "]"), this.conn);
+			this.adapter = new System.Data.SqlClient.SqlDataAdapter("SELECT * FROM [" + this.comboBoxTables.SelectedItem.ToString().Replace("]", "]]") + "]", this.conn);
 			System.Data.SqlClient.SqlCommandBuilder sqlCommandBuilder1 = new System.Data.SqlClient.SqlCommandBuilder(this.adapter);
 			this.dtMain = new System.Data.DataTable();
 			this.adapter.Fill(this.dtMain);
