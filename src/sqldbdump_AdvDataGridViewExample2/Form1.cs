@@ -28,13 +28,13 @@ namespace SQLServer2008R2inCCLI {
 		private System.Data.DataTable dtMain;
 
 		public Form1() {
-			bool flag1 = false;
+			bool initialized = false;
 			try {
 				this.InitializeComponent();
-				flag1 = true;
+				initialized = true;
 			}
 			finally {
-				if (!flag1) {
+				if (!initialized) {
 					base.Dispose(true);
 				}
 			}
@@ -117,9 +117,9 @@ namespace SQLServer2008R2inCCLI {
 		}
 
 		private void Form1_Load(object sender, System.EventArgs e) {
-			System.Data.DataTable dataTable1 = null;
-			System.Data.SqlClient.SqlCommand sqlCommand1 = null;
-			System.Data.SqlClient.SqlCommand sqlCommand2 = null;
+			System.Data.DataTable tables = null;
+			System.Data.SqlClient.SqlCommand createTableCommand = null;
+			System.Data.SqlClient.SqlCommand createDatabaseCommand = null;
 			this.ServerName = "localhost\\sqlexpress";
 			this.DBName = "test";
 			var connectionBuilder = new SqlConnectionStringBuilder() {
@@ -130,12 +130,12 @@ namespace SQLServer2008R2inCCLI {
 			this.conn = new SqlConnection(connectionBuilder.ConnectionString);
 			this.conn.Open();
 			try {
-				sqlCommand2 = new System.Data.SqlClient.SqlCommand(string.Format("CREATE DATABASE [{0}] ON (" +
+				createDatabaseCommand = new System.Data.SqlClient.SqlCommand(string.Format("CREATE DATABASE [{0}] ON (" +
 						"    NAME = {0}, " +
 						"    FILENAME = '{1}\\{0}.mdf'" +
 						");", this.DBName, System.Windows.Forms.Application.StartupPath.Replace("'", "''")), this.conn);
-				sqlCommand2.ExecuteNonQuery();
-				sqlCommand2.Dispose();
+				createDatabaseCommand.ExecuteNonQuery();
+				createDatabaseCommand.Dispose();
 			}
 			catch (System.Exception) {
 			}
@@ -143,7 +143,7 @@ namespace SQLServer2008R2inCCLI {
 			connectionBuilder.InitialCatalog = this.DBName;
 			this.conn = new SqlConnection(connectionBuilder.ConnectionString);
 			this.conn.Open();
-			sqlCommand1 = new System.Data.SqlClient.SqlCommand(string.Format("IF NOT EXISTS (" +
+			createTableCommand = new System.Data.SqlClient.SqlCommand(string.Format("IF NOT EXISTS (" +
 					"    SELECT [name] " +
 					"    FROM sys.tables " +
 					"    WHERE [name] = '{0}') " +
@@ -152,17 +152,17 @@ namespace SQLServer2008R2inCCLI {
 					"    [text column] [TEXT] NULL, " +
 					"    [int column] [INT] NULL " +
 					")", "Table 1"), this.conn);
-			sqlCommand1.ExecuteNonQuery();
-			sqlCommand1.Dispose();
-			dataTable1 = this.conn.GetSchema("Tables");
-			int num1 = 0;
-			while (num1 < dataTable1.Rows.Count) {
-				if (dataTable1.Rows[num1]["TABLE_TYPE"].ToString() == "BASE TABLE") {
-					this.comboBoxTables.Items.Add(dataTable1.Rows[num1]["TABLE_NAME"].ToString());
+			createTableCommand.ExecuteNonQuery();
+			createTableCommand.Dispose();
+			tables = this.conn.GetSchema("Tables");
+			int rowIndex = 0;
+			while (rowIndex < tables.Rows.Count) {
+				if (tables.Rows[rowIndex]["TABLE_TYPE"].ToString() == "BASE TABLE") {
+					this.comboBoxTables.Items.Add(tables.Rows[rowIndex]["TABLE_NAME"].ToString());
 				}
-				num1 = num1 + 1;
+				rowIndex = rowIndex + 1;
 			}
-			dataTable1.Dispose();
+			tables.Dispose();
 		}
 
 		private void buttonOK_Click(object sender, System.EventArgs e) {
@@ -173,7 +173,7 @@ namespace SQLServer2008R2inCCLI {
 				this.adapter.Update(this.dtMain);
 			}
 			this.adapter = new System.Data.SqlClient.SqlDataAdapter("SELECT * FROM [" + this.comboBoxTables.SelectedItem.ToString().Replace("]", "]]") + "]", this.conn);
-			System.Data.SqlClient.SqlCommandBuilder sqlCommandBuilder1 = new System.Data.SqlClient.SqlCommandBuilder(this.adapter);
+			System.Data.SqlClient.SqlCommandBuilder commandBuilder = new System.Data.SqlClient.SqlCommandBuilder(this.adapter);
 			this.dtMain = new System.Data.DataTable();
 			this.adapter.Fill(this.dtMain);
 			if (this.dtMain.Columns.Contains("id")) {
@@ -194,8 +194,8 @@ namespace SQLServer2008R2inCCLI {
 		}
 
 		private void dataGridView1_DataError(object sender, System.Windows.Forms.DataGridViewDataErrorEventArgs e) {
-			System.Drawing.Rectangle rectangle1 = this.dataGridView1.GetCellDisplayRectangle(e.ColumnIndex, e.RowIndex, false);
-			this.toolTip1.Show(e.Exception.Message, this.dataGridView1, rectangle1.Left, rectangle1.Bottom);
+			System.Drawing.Rectangle cellRectangle = this.dataGridView1.GetCellDisplayRectangle(e.ColumnIndex, e.RowIndex, false);
+			this.toolTip1.Show(e.Exception.Message, this.dataGridView1, cellRectangle.Left, cellRectangle.Bottom);
 		}
 
 		protected override void Dispose(bool disposing) {
